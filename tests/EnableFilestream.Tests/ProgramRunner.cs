@@ -7,7 +7,7 @@ namespace EnableFilestream.Tests
 {
     /// <summary>
     /// Runs the built program as its users do, "dotnet EnableFilestream.dll ARGS", and returns
-    /// its exit code and standard output.
+    /// its exit code and standard output. An environment value of null removes that variable.
     /// </summary>
     static class ProgramRunner
     {
@@ -18,7 +18,12 @@ namespace EnableFilestream.Tests
             foreach (var arg in args)
                 info.ArgumentList.Add(arg);
             foreach (var pair in env)
-                info.Environment[pair.Key] = pair.Value;
+            {
+                if (pair.Value == null)
+                    info.Environment.Remove(pair.Key);
+                else
+                    info.Environment[pair.Key] = pair.Value;
+            }
             using (var process = Process.Start(info))
             {
                 var output = process.StandardOutput.ReadToEnd();
