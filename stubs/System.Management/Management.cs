@@ -167,7 +167,7 @@ namespace System.Management
             this.line = line;
             this.names = names;
             for (var i = 0; i < names.Length; i++)
-                Properties[names[i]] = i < values.Length ? values[i] : "";
+                Properties[names[i]] = values[i];
         }
 
         public ManagementBaseObject GetMethodParameters(string methodName) => new ManagementBaseObject();
