@@ -62,19 +62,22 @@ namespace EnableFilestream
 
             if (argsDic.Keys.Contains("/accesslevel"))
             {
-                // An unparsable or missing value leaves accessLevel at 0 (TryParse writes 0 on
-                // failure), yet the change is still requested.
-                int.TryParse(argsDic["/accesslevel"], out accessLevel);
+                // An unparsable or missing value is rejected before anything is changed.
+                if (!int.TryParse(argsDic["/accesslevel"], out accessLevel))
+                {
+                    Console.WriteLine("Invalid AccessLevel: {0}", argsDic["/accesslevel"]);
+                    Environment.Exit(-1);
+                }
                 setAccessLevel = true;
             }
 
             try
             {
                 var manScope = CreateManagementScopeAll();
-                // The failure has already been printed by CreateManagementScopeAll, so this exits
-                // quietly with code 0.
+                // The failure has already been printed by CreateManagementScopeAll, so this only
+                // exits with -1, as a failing query does.
                 if (manScope == null)
-                    return;
+                    Environment.Exit(-1);
                 var query = "SELECT * FROM FilestreamSettings";
                 if (!string.IsNullOrEmpty(instanceName))
                 {

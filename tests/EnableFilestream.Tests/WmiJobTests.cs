@@ -92,11 +92,23 @@ namespace EnableFilestream.Tests
         }
 
         [Fact]
+        public void UnparsableAccessLevelIsRejected()
+        {
+            var before = File.ReadAllText(settingsFile);
+
+            var (exitCode, output) = Run("/AccessLevel", "two");
+
+            Assert.Equal(255, exitCode);
+            Assert.Equal("Invalid AccessLevel: two", output.Trim());
+            Assert.Equal(before, File.ReadAllText(settingsFile));
+        }
+
+        [Fact]
         public void UnreachableNamespaceIsReportedOnce()
         {
             var (exitCode, output) = ProgramRunner.Run(new Dictionary<string, string> { ["WMI_REPOSITORY"] = null });
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(255, exitCode);
             Assert.Equal("An error occurred while querying for WMI data: Invalid namespace", output.Trim());
         }
 
