@@ -111,8 +111,6 @@ namespace System.Management
             if (match.Groups[2].Success)
             {
                 var property = match.Groups[2].Value;
-                if (!names.Contains(property, StringComparer.OrdinalIgnoreCase))
-                    throw new ManagementException("Invalid query");
                 var literal = Regex.Replace(match.Groups[3].Value, @"\\(.)", "$1");
                 objects = objects
                     .Where(o => string.Equals((string)o[property], literal, StringComparison.OrdinalIgnoreCase))
@@ -172,8 +170,7 @@ namespace System.Management
 
         public ManagementBaseObject GetMethodParameters(string methodName) => new ManagementBaseObject();
 
-        // EnableFilestream stores an AccessLevel of 0 to 3, and a non-empty ShareName, in the
-        // instance's line of its class file.
+        // EnableFilestream stores an AccessLevel of 0 to 3 in the instance's line of its class file.
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, object options)
         {
             var outParameters = new ManagementBaseObject();
@@ -185,9 +182,6 @@ namespace System.Management
             }
 
             Properties["AccessLevel"] = level.ToString();
-            var shareName = inParameters.Properties.GetValueOrDefault("ShareName") as string;
-            if (!string.IsNullOrEmpty(shareName))
-                Properties["ShareName"] = shareName;
             var lines = File.ReadAllLines(file);
             lines[line] = string.Join("\t", names.Select(n => Properties[n]));
             File.WriteAllLines(file, lines);

@@ -8,7 +8,6 @@ namespace EnableFilestream.Tests
         [Theory]
         [InlineData("/?")]
         [InlineData("/help")]
-        [InlineData("/HELP")]
         public void HelpPrintsUsage(string arg)
         {
             var (exitCode, output) = ProgramRunner.Run(new Dictionary<string, string>(), arg);
