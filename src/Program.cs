@@ -123,14 +123,14 @@ namespace EnableFilestream
                         // List outParams
                         if (outParams != null)
                         {
-                            uint obj = (uint)outParams.GetPropertyValue("ReturnValue");
-                            if (obj == 0 || obj == RESTART_REQUIRED)
+                            uint returnValue = (uint)outParams.GetPropertyValue("ReturnValue");
+                            if (returnValue == 0 || returnValue == RESTART_REQUIRED)
                             {
                                 Console.WriteLine("Changed AccessLevel.");
                             }
                             else
                             {
-                                Console.WriteLine("The call to EnableFilestream failed with status code {0}.", obj);
+                                Console.WriteLine("The call to EnableFilestream failed with status code {0}.", returnValue);
                                 // Exits on the first failing instance, so later instances in the
                                 // collection are left unchanged.
                                 Environment.Exit(-1);
